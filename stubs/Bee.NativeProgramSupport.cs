@@ -133,7 +133,10 @@ namespace Bee.NativeProgramSupport
         public BuiltNativeProgram DeployTo(NPath directory)
         {
             foreach (var file in Deployables.Prepend(this))
-                Backend.Current.AddAction("Copy", [file.Path], [directory.Combine(file.Path.FileName)], ["cp", file.Path, directory.Combine(file.Path.FileName)]);
+            {
+                var target = directory.Combine(file.Path.FileName);
+                Backend.Current.AddAction("Copy", [file.Path], [target], ["cp", file.Path, target]);
+            }
             return this with { Path = directory.Combine(Path.FileName) };
         }
     }

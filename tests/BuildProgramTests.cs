@@ -30,8 +30,9 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram.Tests
 
         void WriteFile(string path, string text)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(directory, path)));
-            File.WriteAllText(Path.Combine(directory, path), text);
+            var file = Path.Combine(directory, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, text);
         }
 
         public void Dispose() => Directory.Delete(directory, true);
@@ -123,11 +124,10 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram.Tests
         }
 
         [Theory]
-        [InlineData("MacOSX", 0, "56000")]
-        [InlineData("MacOSX", 1234, "1234")]
-        public void AnUnsetDebuggerPortBecomesThePlatformsFixedPort(string platform, int port, string expected)
+        [InlineData(0, "56000")]
+        [InlineData(1234, "1234")]
+        public void AnUnsetDebuggerPortBecomesThePlatformsFixedPort(int port, string expected)
         {
-            Request["Platform"] = platform;
             Request["Settings"] = new JsonObject { ["DebuggerPort"] = port };
             Assert.Contains(" -DIL2CPP_DEBUGGER_PORT=" + expected + " ", Run().Named("Compile").Single().CommandLine);
         }
