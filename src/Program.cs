@@ -5,7 +5,7 @@
  * steps: pick the platform logic by type name, add user defines, includes, libraries and flags,
  * resolve architecture and toolchain, and choose the output format from the output path's
  * extension. The program is then configured, deployed next to the output path, and optionally
- * given its metadata. ShortPathArtifactLocationhPolicy supplies the hashed artifact paths used
+ * given its metadata. ShortPathArtifactLocationPolicy supplies the hashed artifact paths used
  * throughout.
  */
 using System;
@@ -47,7 +47,7 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
             using (var _ = new BuildProgramContext(args, tundraBackendIdentifier: "il2cpp"))
             {
                 // Short path due to windows path length limitation
-                ArtifactLocationPolicy.Factory = (program, configuration) => new ShortPathArtifactLocationhPolicy(program, configuration);
+                ArtifactLocationPolicy.Factory = (program, configuration) => new ShortPathArtifactLocationPolicy(program, configuration);
 
                 ((Backend)_.Backend).AddExtensionToBeScannedByHashInsteadOfTimeStamp("winmd", "dll", "pdb", "cpp", "cc", "c", "hpp", "h", "json", "rsp", "xml", "txt");
 
@@ -261,7 +261,7 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
     /// Replaces long artifact paths with hash-based names under a short root, keeping object and
     /// lump file paths short.
     /// </summary>
-    class ShortPathArtifactLocationhPolicy : ArtifactLocationPolicy
+    class ShortPathArtifactLocationPolicy : ArtifactLocationPolicy
     {
         /// <summary>
         /// Relative root derived from a hash of the program name and configuration identifier, so
@@ -269,7 +269,7 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
         /// </summary>
         public override NPath Root { get; }
 
-        public ShortPathArtifactLocationhPolicy(NativeProgram program, NativeProgramConfiguration configuration)
+        public ShortPathArtifactLocationPolicy(NativeProgram program, NativeProgramConfiguration configuration)
         {
             var translationUnitHashHelper = new KnuthHash();
             translationUnitHashHelper.Add(program.Name);
