@@ -271,10 +271,10 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
 
         public ShortPathArtifactLocationPolicy(NativeProgram program, NativeProgramConfiguration configuration)
         {
-            var translationUnitHashHelper = new KnuthHash();
-            translationUnitHashHelper.Add(program.Name);
-            translationUnitHashHelper.Add(configuration.Identifier);
-            Root = translationUnitHashHelper.GetStringValue(4);
+            var hashHelper = new KnuthHash();
+            hashHelper.Add(program.Name);
+            hashHelper.Add(configuration.Identifier);
+            Root = hashHelper.GetStringValue(4);
         }
 
         /// <summary>
