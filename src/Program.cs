@@ -44,14 +44,14 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
             // Freezing the directory makes relative NPaths resolve against the host's directory
             // for all of setup, and disposing the context at the end closes the build program.
             using (NPath.WithFrozenCurrentDirectory(currentDirectory))
-            using (var _ = new BuildProgramContext(args, tundraBackendIdentifier: "il2cpp"))
+            using (var context = new BuildProgramContext(args, tundraBackendIdentifier: "il2cpp"))
             {
                 // Short path due to windows path length limitation
                 ArtifactLocationPolicy.Factory = (program, configuration) => new ShortPathArtifactLocationPolicy(program, configuration);
 
-                ((Backend)_.Backend).AddExtensionToBeScannedByHashInsteadOfTimeStamp("winmd", "dll", "pdb", "cpp", "cc", "c", "hpp", "h", "json", "rsp", "xml", "txt");
+                ((Backend)context.Backend).AddExtensionToBeScannedByHashInsteadOfTimeStamp("winmd", "dll", "pdb", "cpp", "cc", "c", "hpp", "h", "json", "rsp", "xml", "txt");
 
-                var data = _.InputData.Get<IL2CPPExeBuildProgramData>();
+                var data = context.InputData.Get<IL2CPPExeBuildProgramData>();
                 ConversionResult conversionResult;
                 // Stays null for GeneratedCode and OldArchitecture, which return before the shared
                 // steps that dereference it.
